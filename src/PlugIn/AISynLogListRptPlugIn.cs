@@ -51,6 +51,23 @@ namespace Kingdee.BOS.FullTextSearch.App.PlugIn
 
             IViewService viewService = ServiceFactory.GetViewService(this.Context);
             treeDataSource = viewService.Load(this.Context, "BOS_ESEntityCfg", list, oQLFilter);
+            if (treeDataSource.Length > 0)
+            {
+                defaultLogTableName = ObjectUtils.GetString(treeDataSource[0]["LogTableName"]);
+            }
+        }
+
+        /// <summary>
+        /// 报表左侧树：每个配置一个节点，节点id为日志表名
+        /// </summary>
+        public override List<TreeNode> GetTreeNodes(IRptParams filter)
+        {
+            List<TreeNode> nodes = new List<TreeNode>();
+            foreach (DynamicObject cfg in treeDataSource)
+            {
+                nodes.Add(new TreeNode { id = ObjectUtils.GetString(cfg["LogTableName"]), text = ObjectUtils.GetString(cfg["ObjectTypeId_Id"]) });
+            }
+            return nodes;
         }
 
         /// <summary>
@@ -88,8 +105,7 @@ namespace Kingdee.BOS.FullTextSearch.App.PlugIn
             }
             else 
             {
-                // The default table name is empty unless set elsewhere, which leaves the FROM
-                // clause without a table.
+                // The default table is the first loaded configuration's log table.
                 sb.Append(defaultLogTableName);
             }
 
