@@ -119,7 +119,7 @@ namespace FullTextSearch.Tests
         }
 
         [Fact]
-        public void DeletedRecordsAreRemovedAndManyLogsAreAllMarked()
+        public void DeletedRecordsAreRemovedMissingOnesSkippedAndManyLogsAllMarked()
         {
             SaveAndEnable("C1", "DEMO_ORDER", "FBillNo");
             service.ExecuteDataTasks(ctx, service.GetDataTasks(ctx));
@@ -128,23 +128,12 @@ namespace FullTextSearch.Tests
             {
                 ctx.Run("INSERT INTO T_BOS_ESDTSLOG0001 (FLOGID, FID, FSTATUS) VALUES ('N" + i + "', 'no-such-" + i + "', '2')");
             }
+            ctx.Run("INSERT INTO T_BOS_ESDTSLOG0001 (FLOGID, FID, FSTATUS) VALUES ('G1', 'gone', '1')");
 
             service.ExecuteDataTasks(ctx, service.GetDataTasks(ctx));
 
             Assert.Null(Document("demo_order", Order1));
-            Assert.Equal(2, Directory.GetFiles(Path.Combine(dataDir, "demo_order")).Length);
-            Assert.Equal(0L, Unsynced("T_BOS_ESDTSLOG0001"));
-        }
-
-        [Fact]
-        public void RecordThatNoLongerLoadsIsSkipped()
-        {
-            SaveAndEnable("C1", "DEMO_ORDER", "FBillNo");
-            ctx.Run("DELETE FROM T_DEMO_ORDER WHERE FID='" + Order1 + "'");
-
-            service.ExecuteDataTasks(ctx, service.GetDataTasks(ctx));
-
-            Assert.Null(Document("demo_order", Order1));
+            Assert.Null(Document("demo_order", "gone"));
             Assert.Equal(2, Directory.GetFiles(Path.Combine(dataDir, "demo_order")).Length);
             Assert.Equal(0L, Unsynced("T_BOS_ESDTSLOG0001"));
         }

@@ -1,5 +1,5 @@
 // Stand-in for the platform's data access: runs the platform's SQL, as the module writes it, on the
-// SQLite file that Context.DBId names, one connection per call.
+// SQLite file that Context.DBId names, one connection per call. KDTransactionScope is plain: it enlists nothing.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,2 +1,3 @@
+-- Stand-in for the platform: its table of form types, with their versions and names.
 CREATE TABLE T_META_OBJECTTYPE (FID varchar(36) NOT NULL PRIMARY KEY, FMODELTYPEID int NOT NULL DEFAULT 0, FVERSION int NOT NULL DEFAULT 0);
 CREATE TABLE T_META_OBJECTTYPE_L (FID varchar(36) NOT NULL, FLOCALEID int NOT NULL, FNAME nvarchar(255), PRIMARY KEY (FID, FLOCALEID));
