@@ -57,19 +57,27 @@ namespace Kingdee.BOS.FullTextSearch.App
                     task.LogInfos = new List<DTSLogInfo>();
                     // The log table name comes from configuration and is spliced into the SQL;
                     // ordering by creation time keeps the upload order equal to the change order.
-                    using (IDataReader reader = DBUtils.ExecuteReader(ctx, string.Format("SELECT * FROM {0} WHERE FSYNSTATUS=0 ORDER BY FCREATETIME ASC", task.LogTableName)))
+                    // A log table that can't be read leaves its task without logs; the others go on.
+                    try
                     {
-                        while (reader.Read())
+                        using (IDataReader reader = DBUtils.ExecuteReader(ctx, string.Format("SELECT * FROM {0} WHERE FSYNSTATUS=0 ORDER BY FCREATETIME ASC", task.LogTableName)))
                         {
-                            DTSLogInfo logInfo = new DTSLogInfo()
+                            while (reader.Read())
                             {
-                                LogID = reader["FLogID"].ToString(),
-                                FID = reader["FID"].ToString(),
-                                Status = Convert.ToInt32(reader["FStatus"].ToString())
-                            };
+                                DTSLogInfo logInfo = new DTSLogInfo()
+                                {
+                                    LogID = reader["FLogID"].ToString(),
+                                    FID = reader["FID"].ToString(),
+                                    Status = Convert.ToInt32(reader["FStatus"].ToString())
+                                };
 
-                            task.LogInfos.Add(logInfo);
+                                task.LogInfos.Add(logInfo);
+                            }
                         }
+                    }
+                    catch
+                    {
+                        task.LogInfos.Clear();
                     }
                 }
             }

@@ -116,6 +116,9 @@ namespace FullTextSearch.Tests
             Assert.Equal(0L, Unsynced("T_BOS_ESDTSLOG0001") + Unsynced("T_BOS_ESDTSLOG0002"));
             Assert.Equal(0L, ctx.Scalar<long>("SELECT COUNT(*) FROM T_BOS_ESSYNTASKMQ"));
             Assert.Empty(service.GetDataTasks(ctx));
+
+            ctx.Run("DROP TABLE T_BOS_ESDTSLOG0001; INSERT INTO T_BOS_ESDTSLOG0002 (FLOGID, FID, FSTATUS) VALUES ('K1', 1, '1')");
+            Assert.Equal(new[] { "DEMO_CUSTOMER:1" }, service.GetDataTasks(ctx).Select(t => t.FormId + ":" + t.LogInfos.Count));
         }
 
         [Fact]

@@ -47,9 +47,9 @@ namespace Kingdee.BOS.FullTextSearch.App.PlugIn
                         sbSql.AppendFormat(@"IF EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME ='{0}') 
                                         BEGIN 
                                          Truncate table {0}  ", logTableName);
-                        // The table is dropped only when no other configuration names the same log
-                        // table; otherwise it is only truncated.
-                        if (!allObjs.Any(obj => StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(obj["LogTableName"]), logTableName) && !StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(obj["Id"]), entityCfgPKValue)))
+                        // The table is dropped only when no configuration outside this delete names the
+                        // same log table; otherwise it is only truncated.
+                        if (!allObjs.Any(obj => StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(obj["LogTableName"]), logTableName) && !e.DataEntitys.Any(del => StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(obj["Id"]), ObjectUtils.GetString(del["Id"])))))
                         {
                             sbSql.AppendLine(string.Format("  Drop table {0}  ", logTableName));
                         }
