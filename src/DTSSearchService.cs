@@ -318,7 +318,7 @@ namespace Kingdee.BOS.FullTextSearch.App
             {
                 selectFields += metaDts.Fields[i].FieldKey + ",";
             }
-            selectFields=selectFields.TrimEnd(new char[1]{','});
+            selectFields=selectFields.TrimEnd(',');
 
             string values = "";
             //区分逻辑主键和物理主键

@@ -85,7 +85,7 @@ namespace Kingdee.BOS.FullTextSearch.App
             DynamicObject[] array = GetAllEsEntitySearchCfg(ctx);
             // A configuration for this object type already exists, enabled or not, so its table is
             // reused instead of creating a new one.
-            if (array != null && array.Any((DynamicObject obj) => StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(obj["ObjectTypeId_Id"]), objectTypeId)))
+            if (array != null && array.Any(obj => StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(obj["ObjectTypeId_Id"]), objectTypeId)))
             {
                 return ObjectUtils.GetString((from obj in array
                                               where StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(obj["ObjectTypeId_Id"]), objectTypeId)
@@ -252,8 +252,8 @@ namespace Kingdee.BOS.FullTextSearch.App
                         //将该行设置为启用状态
                         var ksql = "UPDATE T_BOS_ESENTITYCFG SET FISENABLE=1,FSYNSTATUS=1 WHERE FID=@FID";
                         SqlParam[] paramArrar1 = { new SqlParam("@FID", KDDbType.String, fId) };
-                        int b = DBUtils.Execute(ctx, ksql, paramArrar1);
-                        if (b > 0)
+                        int rows = DBUtils.Execute(ctx, ksql, paramArrar1);
+                        if (rows > 0)
                         {
                             //刷新过滤实体元数据列表
                             var key = string.Format("portal.so.meta.{0}", objectTypeId);
